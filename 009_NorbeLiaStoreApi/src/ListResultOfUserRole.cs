@@ -8,5 +8,5 @@ public class ListResultOfUserRole
     
     [System.Text.Json.Serialization.JsonPropertyName("items")]
     [System.ComponentModel.DataAnnotations.Required]
-    public System.Collections.Generic.ICollection<UserRole> Items { get; set; } = new System.Collections.ObjectModel.Collection<UserRole>();
+    public System.Collections.Generic.ICollection<UserRole2> Items { get; set; } = new System.Collections.ObjectModel.Collection<UserRole2>();
 }
