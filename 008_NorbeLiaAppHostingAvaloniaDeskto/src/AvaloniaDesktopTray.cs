@@ -73,7 +73,7 @@ internal sealed class AvaloniaDesktopTray : IDisposable
         {
             _connectedIcon = AvaloniaConnectionBadge.Create(appIcon, DesktopConnectionBadge.Connected);
             _connectingIcon = AvaloniaConnectionBadge.Create(appIcon, DesktopConnectionBadge.Connecting);
-            _disconnectedIcon = AvaloniaConnectionBadge.Create(appIcon, DesktopConnectionBadge.None);
+            _disconnectedIcon = AvaloniaConnectionBadge.Create(appIcon, DesktopConnectionBadge.Disconnected);
             _blockedIcon = AvaloniaConnectionBadge.Create(appIcon, DesktopConnectionBadge.Blocked);
         }
         finally

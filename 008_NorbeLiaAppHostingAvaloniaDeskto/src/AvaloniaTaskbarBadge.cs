@@ -94,7 +94,7 @@ internal sealed class AvaloniaTaskbarBadge : IDisposable
         // The kill-switch badge takes its text from the blocking message, and any other badge
         // describes the connection state.
         var badge = AvaloniaConnectionBadge.ForState(state);
-        var text = badge == DesktopConnectionBadge.KillSwitch
+        var text = badge == DesktopConnectionBadge.Blocked
             ? _strings.KillSwitchBlockingMessage
             : _strings.ConnectionStateText(state.ConnectionState);
 
