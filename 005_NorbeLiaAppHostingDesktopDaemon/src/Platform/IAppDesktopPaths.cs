@@ -11,6 +11,6 @@ public interface IAppDesktopPaths : IDesktopUiPaths
     string CommandName { get; }
     bool IsStartedAsCommand { get; }
     string StoragePath { get; }
-    string KillSwitchOffScriptPath { get; }
+    string? KillSwitchOffScriptPath { get; }
     string DevStoragePath => UiDataPath;
 }

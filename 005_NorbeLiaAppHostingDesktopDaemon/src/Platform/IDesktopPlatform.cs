@@ -18,6 +18,7 @@ public interface IDesktopPlatform
     IAppInstanceSetup InstanceSetup { get; }
     IAppDaemonHostFactory DaemonHostFactory { get; }
     bool IsAdministrator();
+    string AdministratorsOnlyMessage { get; }
     ILoggerProvider CreateConsoleLoggerProvider();
     ILoggerProvider CreateSystemLogLoggerProvider();
     Task StartUiAgain(bool startHidden, CancellationToken cancellationToken);

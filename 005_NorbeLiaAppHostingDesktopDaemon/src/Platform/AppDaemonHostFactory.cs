@@ -1,4 +1,4 @@
-namespace NorbeLia.AppUi.Hosting.Desktop.Daemon.Platform;
+namespace NorbeLia.AppHosting.Desktop.Daemon.Platform;
 
 /// <summary>
 /// Callback the per-OS <c>host</c> subcommand invokes once the hosting infrastructure is up,

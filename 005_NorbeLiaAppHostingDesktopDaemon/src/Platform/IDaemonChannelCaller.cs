@@ -2,7 +2,7 @@
  * Represents one connection returned by IDaemonChannelListener.Accept, holding both its transport
  * stream and the peer's identity. It is disposed asynchronously when the call ends.
  */
-namespace NorbeLia.AppUi.Hosting.Desktop.Daemon.Platform;
+namespace NorbeLia.AppHosting.Desktop.Daemon.Platform;
 
 /// <summary>
 /// A single accepted connection. Stream is the per-call transport.

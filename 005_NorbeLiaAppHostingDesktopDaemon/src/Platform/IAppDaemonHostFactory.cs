@@ -2,9 +2,9 @@
  * Two factory methods each return an IAppDaemonHost; IDesktopPlatform exposes this factory as
  * DaemonHostFactory for the per-OS host code.
  */
-using NorbeLia.AppUi.Hosting.Desktop.Platform;
+using NorbeLia.AppHosting.Desktop.Platform;
 
-namespace NorbeLia.AppUi.Hosting.Desktop.Daemon.Platform;
+namespace NorbeLia.AppHosting.Desktop.Daemon.Platform;
 
 /// <summary>
 /// Creates the per-OS IAppDaemonHost, either as the registered service or for development

@@ -2,7 +2,7 @@
  * Pairs registering the daemon with the OS service manager and removing it again, each returning
  * an int result.
  */
-namespace NorbeLia.AppUi.Hosting.Desktop.Daemon.Platform;
+namespace NorbeLia.AppHosting.Desktop.Daemon.Platform;
 
 /// <summary>OS-specific service/agent/Windows-Service install + uninstall.</summary>
 public interface IAppInstanceSetup

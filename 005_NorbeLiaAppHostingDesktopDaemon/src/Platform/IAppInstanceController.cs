@@ -3,7 +3,7 @@
  * tool behind it. Stop, Restart, ShowStatus and ShowOfflineLog return an int result, while
  * IsRunning returns a flag.
  */
-namespace NorbeLia.AppUi.Hosting.Desktop.Daemon.Platform;
+namespace NorbeLia.AppHosting.Desktop.Daemon.Platform;
 
 /// <summary>
 /// Per-OS user-friendly start/stop/status/log operations for the registered daemon.

@@ -2,7 +2,7 @@
  * One object serves both ends of the local channel. The daemon awaits Listen and then accepts
  * callers from the listener, while a client awaits Connect for a raw stream.
  */
-namespace NorbeLia.AppUi.Hosting.Desktop.Daemon.Platform;
+namespace NorbeLia.AppHosting.Desktop.Daemon.Platform;
 
 /// <summary>
 /// Server-side abstraction over a local IPC channel between the daemon and client(s).

@@ -1,0 +1,6 @@
+/*
+ * The user's desktop session as the platform sees it. No job calls it yet, so it has no members.
+ */
+namespace NorbeLia.AppHosting.Desktop.Platform;
+
+public interface IDesktopSession;

@@ -1,0 +1,9 @@
+/*
+ * Where the desktop UI keeps its own data.
+ */
+namespace NorbeLia.AppHosting.Desktop.Platform;
+
+public interface IDesktopUiPaths
+{
+    string UiDataPath { get; }
+}
