@@ -33,7 +33,7 @@ internal static class AvaloniaWindowFit
             if ((e.Property == TopLevel.FrameSizeProperty && e.OldValue == null && e.NewValue != null)
                 || ReferenceEquals(e.Property, ContentControl.ContentProperty))
             {
-                Fit(window, ui, isRefit: true, isPlaced: true);
+                Fit(window, ui, isRefit: true, isPlaced: e.Property != TopLevel.FrameSizeProperty);
             }
         };
 
