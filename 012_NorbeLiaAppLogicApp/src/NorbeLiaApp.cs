@@ -46,6 +46,19 @@ public sealed partial class NorbeLiaApp : IAsyncDisposable
 
     public static string LogFilePath(string storagePath) => Path.Combine(storagePath, "service.log");
 
+    // Read with sharing, so it works while the log is being written; empty while there is none.
+    public static async Task<string> ReadLog(string storagePath, CancellationToken cancellationToken)
+    {
+        var filePath = LogFilePath(storagePath);
+        if (!File.Exists(filePath))
+            return "";
+
+        await using var stream = new FileStream(filePath, FileMode.Open, FileAccess.Read,
+            FileShare.ReadWrite | FileShare.Delete);
+        using var reader = new StreamReader(stream);
+        return await reader.ReadToEndAsync(cancellationToken).Vhc();
+    }
+
     private NorbeLiaApp(NorbeLiaAppOptions options)
     {
         Options = options;

@@ -3,7 +3,6 @@
  * desktop session, which hold nothing, and the service's setup as a systemd unit that runs
  * `norbelia host`.
  */
-using System.Diagnostics;
 using NorbeLia.AppHosting.Desktop.Daemon.Platform;
 using NorbeLia.AppHosting.Desktop.Platform;
 using NorbeLia.Net.Toolkit.Extensions;
@@ -23,22 +22,15 @@ public class SystemdInstanceSetup : IAppInstanceSetup
         await File.WriteAllTextAsync(UnitFilePath,
             $"[Unit]\nDescription=NorbeLia VPN\n\n[Service]\nExecStart={Environment.ProcessPath} host\n\n[Install]\nWantedBy=multi-user.target\n",
             cancellationToken).Vhc();
-        return await Systemctl(cancellationToken, "daemon-reload") is var code and not 0
+        return await SystemdInstanceController.Systemctl(cancellationToken, false, "daemon-reload") is var code and not 0
             ? code
-            : await Systemctl(cancellationToken, "enable", "--now", "norbelia").Vhc();
+            : await SystemdInstanceController.Systemctl(cancellationToken, false, "enable", "--now", "norbelia").Vhc();
     }
 
     public async Task<int> Uninstall(CancellationToken cancellationToken)
     {
-        var code = await Systemctl(cancellationToken, "disable", "--now", "norbelia").Vhc();
+        var code = await SystemdInstanceController.Systemctl(cancellationToken, false, "disable", "--now", "norbelia").Vhc();
         File.Delete(UnitFilePath);
         return code;
-    }
-
-    private static async Task<int> Systemctl(CancellationToken cancellationToken, params string[] arguments)
-    {
-        using var process = Process.Start(new ProcessStartInfo("systemctl", arguments))!;
-        await process.WaitForExitAsync(cancellationToken).Vhc();
-        return process.ExitCode;
     }
 }

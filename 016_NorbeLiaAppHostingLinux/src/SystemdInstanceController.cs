@@ -54,13 +54,13 @@ public class SystemdInstanceController(string storagePath) : IAppInstanceControl
         }
 
         var follower = new ServiceLogFollower();
-        Console.Write(follower.First(await Read(filePath, cancellationToken).Vhc(), lines));
+        Console.Write(follower.First(await NorbeLiaApp.ReadLog(storagePath, cancellationToken).Vhc(), lines));
         try
         {
             while (follow)
             {
                 await Task.Delay(FollowInterval, cancellationToken).Vhc();
-                Console.Write(follower.Next(await Read(filePath, cancellationToken).Vhc()));
+                Console.Write(follower.Next(await NorbeLiaApp.ReadLog(storagePath, cancellationToken).Vhc()));
             }
         }
         catch (OperationCanceledException)
@@ -70,16 +70,8 @@ public class SystemdInstanceController(string storagePath) : IAppInstanceControl
         return 0;
     }
 
-    // Shared, since the service may be writing it.
-    private static async Task<string> Read(string filePath, CancellationToken cancellationToken)
-    {
-        await using var stream = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
-        using var reader = new StreamReader(stream);
-        return await reader.ReadToEndAsync(cancellationToken).Vhc();
-    }
-
     // Output goes to this console, unless quiet.
-    private static async Task<int> Systemctl(CancellationToken cancellationToken, bool quiet, params string[] arguments)
+    internal static async Task<int> Systemctl(CancellationToken cancellationToken, bool quiet, params string[] arguments)
     {
         var startInfo = new ProcessStartInfo("systemctl", arguments) { RedirectStandardOutput = quiet, RedirectStandardError = quiet };
         using var process = Process.Start(startInfo)!;

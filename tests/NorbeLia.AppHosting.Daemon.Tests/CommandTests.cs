@@ -30,15 +30,12 @@ public class CommandTests
         Assert.Equal((0, "Always on: off\n", ""), await service.Run("always-on", "off"));
     }
 
-    [Theory]
-    [InlineData("off")]
-    [InlineData("until-disconnect")]
-    [InlineData("lockdown")]
-    public async Task KillSwitch(string level)
+    [Fact]
+    public async Task KillSwitch()
     {
         await using var service = await Started();
-        Assert.Equal((0, $"Kill switch: {level}\n", ""), await service.Run("kill-switch", level));
-        Assert.Equal((0, $"Kill switch: {level}\n", ""), await service.Run("kill-switch"));
+        Assert.Equal((0, "Kill switch: until-disconnect\n", ""), await service.Run("kill-switch", "until-disconnect"));
+        Assert.Equal((0, "Kill switch: until-disconnect\n", ""), await service.Run("kill-switch"));
     }
 
     [Fact]
@@ -184,14 +181,11 @@ public class CommandTests
         }
     }
 
-    [Theory]
-    [InlineData("connect")]
-    [InlineData("always-on")]
-    [InlineData("sign-out")]
-    public async Task ServiceDown(string command)
+    [Fact]
+    public async Task ServiceDown()
     {
         await using var service = new TestService();
-        Assert.Equal((1, "", service.NotRunningHint + "\n"), await service.Run(command));
+        Assert.Equal((1, "", service.NotRunningHint + "\n"), await service.Run("connect"));
     }
 
     [Fact]

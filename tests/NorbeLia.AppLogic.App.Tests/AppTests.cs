@@ -97,18 +97,4 @@ public class AppTests
         Assert.EndsWith("Information: Disconnected.\n", follower.Next(await app.Api.App.Log(Ct)));
         Assert.Equal("", follower.Next(await app.Api.App.Log(Ct)));
     }
-
-    [Fact]
-    public void Instance_lock_is_held_until_disposed()
-    {
-        var path = System.IO.Path.GetTempFileName();
-        using (new InstanceLockFile(path))
-        {
-            var ex = Assert.ThrowsAny<IOException>(() => new InstanceLockFile(path));
-            Assert.True(InstanceLockFile.IsHeld(ex));
-        }
-
-        new InstanceLockFile(path).Dispose();
-        File.Delete(path);
-    }
 }

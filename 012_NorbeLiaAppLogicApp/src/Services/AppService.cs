@@ -66,16 +66,6 @@ internal class AppService(NorbeLiaApp app) : IAppApi
     public Task<RemoteAccessState> GetRemoteAccess(CancellationToken cancellationToken) =>
         app.GetRemoteAccess(cancellationToken);
 
-    // Read with sharing, so it works while the log is being written.
-    public async Task<string> Log(CancellationToken cancellationToken)
-    {
-        var filePath = NorbeLiaApp.LogFilePath(app.Options.StoragePath);
-        if (!File.Exists(filePath))
-            return "";
-
-        await using var stream = new FileStream(filePath, FileMode.Open, FileAccess.Read,
-            FileShare.ReadWrite | FileShare.Delete);
-        using var reader = new StreamReader(stream);
-        return await reader.ReadToEndAsync(cancellationToken).Vhc();
-    }
+    public Task<string> Log(CancellationToken cancellationToken) =>
+        NorbeLiaApp.ReadLog(app.Options.StoragePath, cancellationToken);
 }
