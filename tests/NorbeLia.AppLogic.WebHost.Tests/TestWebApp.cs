@@ -1,11 +1,14 @@
 /*
  * A running app with its web server on 127.0.0.1, over a web root of its own (the shipped
  * index.html plus a fingerprinted, a plain and a packed file) and the shipped UI asset store.
- * Removes its storage when disposed.
+ * Removes its storage when disposed. Tests run one at a time, since the app sets the process-wide
+ * logger, which another app running beside it would keep writing into this storage.
  */
 using System.IO.Compression;
 using NorbeLia.AppLogic.App;
 using NorbeLia.Net.Toolkit.Assets;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace NorbeLia.AppLogic.WebHost.Tests;
 
