@@ -57,12 +57,12 @@ internal class WebHost : IDisposable
         LocalUrl = _localAccess.BuildUrl(IPAddress.Loopback, port);
     }
 
-    public IReadOnlyList<Uri> StartRemote()
+    public void StartRemote()
     {
         lock (_lock)
         {
             if (IsRemoteActive)
-                return RemoteUrls;
+                return;
 
             var addresses = GetNetworkAddresses();
             if (addresses.Length == 0)
@@ -85,7 +85,6 @@ internal class WebHost : IDisposable
 
             _remotes = [.. servers];
             RemoteUrls = [.. addresses.Select(x => _remoteAccess.BuildUrl(x, port))];
-            return RemoteUrls;
         }
     }
 

@@ -1,6 +1,7 @@
 /*
  * Reads and writes the app's JSON files in storage. A write goes to a temporary file first and
- * replaces the old one, so a crash never leaves half a file.
+ * replaces the old one, so a crash never leaves half a file; a file only its owner may read is
+ * created with that mode.
  */
 using System.Text.Json;
 using System.Text.Json.Serialization;
@@ -21,10 +22,14 @@ internal static class JsonFile
         return File.Exists(filePath) ? JsonSerializer.Deserialize<T>(File.ReadAllText(filePath), Options) : null;
     }
 
-    public static void Write<T>(string filePath, T value)
+    public static void Write<T>(string filePath, T value, UnixFileMode? unixCreateMode = null)
     {
         var tempPath = filePath + ".tmp";
-        File.WriteAllText(tempPath, JsonSerializer.Serialize(value, Options));
+        var options = new FileStreamOptions { Mode = FileMode.Create, Access = FileAccess.Write };
+        if (unixCreateMode != null && !OperatingSystem.IsWindows())
+            options.UnixCreateMode = unixCreateMode;
+        using (var stream = new FileStream(tempPath, options))
+            JsonSerializer.Serialize(stream, value, Options);
         File.Move(tempPath, filePath, true);
     }
 

@@ -7,7 +7,6 @@
  */
 using System.Security.Cryptography;
 using System.Text;
-using System.Text.Json;
 using NorbeLia.Net.Toolkit.Extensions;
 
 namespace NorbeLia.AppLogic.App.WebHosting;
@@ -23,7 +22,7 @@ public class RemoteAccessPassword(string storagePath)
 
     private readonly string _filePath = Path.Combine(storagePath, FileName);
     private readonly Lock _lock = new();
-    private Stored? _stored = Load(Path.Combine(storagePath, FileName));
+    private Stored? _stored = JsonFile.Read<Stored>(Path.Combine(storagePath, FileName));
 
     public bool IsSet => _stored is not null;
 
@@ -86,22 +85,9 @@ public class RemoteAccessPassword(string storagePath)
 
     private static byte[] HashSession(string session) => SHA256.HashData(Encoding.UTF8.GetBytes(session));
 
-    private static Stored? Load(string filePath)
-    {
-        return File.Exists(filePath) ? JsonSerializer.Deserialize<Stored>(File.ReadAllText(filePath)) : null;
-    }
-
-    // Written whole to a side file and moved over, readable by its owner only.
-    private void Save(Stored stored)
-    {
-        var tempPath = _filePath + ".tmp";
-        var options = new FileStreamOptions { Mode = FileMode.Create, Access = FileAccess.Write };
-        if (!OperatingSystem.IsWindows())
-            options.UnixCreateMode = UnixFileMode.UserRead | UnixFileMode.UserWrite;
-        using (var stream = new FileStream(tempPath, options))
-            JsonSerializer.Serialize(stream, stored);
-        File.Move(tempPath, _filePath, overwrite: true);
-    }
+    // Readable by its owner only.
+    private void Save(Stored stored) =>
+        JsonFile.Write(_filePath, stored, UnixFileMode.UserRead | UnixFileMode.UserWrite);
 
     private sealed record Stored(string Salt, string Hash, string[] Sessions);
 }
