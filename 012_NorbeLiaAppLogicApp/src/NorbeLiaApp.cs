@@ -146,7 +146,14 @@ public sealed partial class NorbeLiaApp : IAsyncDisposable
         }
     }
 
-    internal string CultureCode => GetUserSettings().CultureCode ?? DefaultCultureCode;
+    internal string CultureCode
+    {
+        get
+        {
+            lock (Lock)
+                return _userSettings.CultureCode ?? DefaultCultureCode;
+        }
+    }
 
     // The profile that Connect uses when it is given none.
     internal VpnProfileInfo? CurrentVpnProfile
