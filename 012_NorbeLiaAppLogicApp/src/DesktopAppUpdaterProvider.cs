@@ -1,10 +1,14 @@
 /*
  * Finds, downloads and installs updates. The publish info at the update URL names the newest
  * version, its package and its installation page; a newer version than the running one is offered
- * and its package is downloaded into storage/updates/download in the background. Installing moves
- * the package to storage/updates/installed and records it in installed.json, after which the app is
- * ready to restart on it. A check or a download that failed is repeated by RetryMissedUpdate.
+ * and its package is downloaded into storage/updates/download in the background. Installing runs
+ * the package, an executable installer, in a session of its own, so that it outlives the service it
+ * stops and starts again on the new version. A check or a download that failed is repeated by
+ * RetryMissedUpdate.
  */
+using System.Collections;
+using System.ComponentModel;
+using System.Runtime.InteropServices;
 using System.Text.Json;
 using NorbeLia.AppLogic.Api.Updaters;
 using NorbeLia.Net.Toolkit;
@@ -213,17 +217,53 @@ public sealed class DesktopAppUpdaterProvider : IDisposable
         return Task.CompletedTask;
     }
 
-    // Under the lock, with the package downloaded.
+    // Under the lock, with the package downloaded. A package that can't be started stays downloaded.
     private void Install()
     {
-        var installedPath = Path.Combine(_updatesPath, "installed", Path.GetFileName(_packagePath!));
-        Directory.CreateDirectory(Path.GetDirectoryName(installedPath)!);
-        File.Move(_packagePath!, installedPath, true);
-        JsonFile.Write(Path.Combine(_updatesPath, "installed.json"),
-            new { _updateState!.Version, PackagePath = installedPath, InstalledTime = DateTime.UtcNow });
+        var version = _updateState!.Version;
+        try
+        {
+            if (!OperatingSystem.IsWindows())
+                File.SetUnixFileMode(_packagePath!, File.GetUnixFileMode(_packagePath!) | UnixFileMode.UserExecute);
+            var pid = StartInNewSession(_packagePath!);
+            VhLogger.Instance.LogInformation("Started the installer of {Version} (pid {Pid}); it starts the service again on it.", version, pid);
+        }
+        catch (Exception ex)
+        {
+            VhLogger.Instance.LogError("Could not start the installer of {Version}: {Message}", version, ex.Message);
+            throw new InvalidOperationException($"Could not start the installer of {version}: {ex.Message}", ex);
+        }
+
         SetState(AppUpdateStage.ReadyToRestart, _updateState.DownloadedBytes, _updateState.TotalBytes);
-        VhLogger.Instance.LogInformation("Installed the update to {Version}; it runs after a restart.", _updateState.Version);
     }
+
+    private const short PosixSpawnSetSid = 0x80;
+
+    private static unsafe int StartInNewSession(string path)
+    {
+        var attributes = stackalloc byte[1024]; // posix_spawnattr_t
+        posix_spawnattr_init(attributes);
+        posix_spawnattr_setflags(attributes, PosixSpawnSetSid);
+        var environment = Environment.GetEnvironmentVariables().Cast<DictionaryEntry>()
+            .Select(x => $"{x.Key}={x.Value}").Append(null).ToArray();
+        var error = posix_spawn(out var pid, path, IntPtr.Zero, attributes, [path, null], environment);
+        posix_spawnattr_destroy(attributes);
+        return error == 0 ? pid : throw new Win32Exception(error);
+    }
+
+    [DllImport("libc")]
+    private static extern unsafe int posix_spawnattr_init(byte* attributes);
+
+    [DllImport("libc")]
+    private static extern unsafe int posix_spawnattr_setflags(byte* attributes, short flags);
+
+    [DllImport("libc")]
+    private static extern unsafe int posix_spawnattr_destroy(byte* attributes);
+
+    [DllImport("libc")]
+    private static extern unsafe int posix_spawn(out int pid, [MarshalAs(UnmanagedType.LPStr)] string path,
+        IntPtr fileActions, byte* attributes, [MarshalAs(UnmanagedType.LPArray, ArraySubType = UnmanagedType.LPStr)] string?[] argv,
+        [MarshalAs(UnmanagedType.LPArray, ArraySubType = UnmanagedType.LPStr)] string?[] environment);
 
     // The start's check: an offered package is downloaded in the background.
     internal async Task CheckAndDownload(CancellationToken cancellationToken)

@@ -122,7 +122,7 @@ public class CommandTests
     {
         await using var service = new TestService(idleUpdateWaitSeconds: 0.2) { OfferedVersion = "1.1.0" };
         await service.Start(false, Ct);
-        var installedPath = Path.Combine(service.StoragePath, "updates", "installed.json");
+        var installedPath = Path.Combine(service.StoragePath, "updates", "download", "norbelia.pkg.ran");
         await using var connection = await DaemonChannelConnector.Open(service, Ct);
         while ((await connection.Api.App.GetState(Ct)).UpdaterStatus?.UpdateState?.Stage != AppLogic.Api.Updaters.AppUpdateStage.Downloaded)
             await Task.Delay(50, Ct);

@@ -83,7 +83,7 @@ public sealed class TestService : IDesktopPlatform, IAppInstanceController, IAsy
 
             var body = context.Request.Url!.AbsolutePath == "/publish.json"
                 ? JsonSerializer.Serialize(new { Version = OfferedVersion, PackageUrl = "norbelia.pkg" })
-                : "package";
+                : "#!/bin/sh\ntouch \"$0.ran\"\n"; // an installer that leaves a file beside itself
             if (!IsUpdateServerUp)
                 context.Response.StatusCode = 503;
             else

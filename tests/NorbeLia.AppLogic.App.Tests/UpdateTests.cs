@@ -5,10 +5,12 @@ namespace NorbeLia.AppLogic.App.Tests;
 
 public class UpdateTests
 {
-    private static readonly byte[] Package = new byte[300_000];
+    // An installer that leaves a file beside itself, long enough for the download to take a few reads.
+    private static readonly byte[] Package = Encoding.UTF8.GetBytes(
+        "#!/bin/sh\ntouch \"$0.ran\"\n#" + new string('-', 300_000) + "\n");
     private static CancellationToken Ct => TestContext.Current.CancellationToken;
 
-    private static Dictionary<string, byte[]> Files(string version, bool hasPackage = true)
+    private static Dictionary<string, byte[]> Files(string version, bool hasPackage = true, byte[]? package = null)
     {
         var files = new Dictionary<string, byte[]>
         {
@@ -16,7 +18,7 @@ public class UpdateTests
                 $$"""{"Version": "{{version}}", "PackageUrl": "update.pkg", "InstallationPageUrl": "index.html"}""")
         };
         if (hasPackage)
-            files["update.pkg"] = Package;
+            files["update.pkg"] = package ?? Package;
         return files;
     }
 
@@ -49,7 +51,20 @@ public class UpdateTests
         await app.Updater.InstallDownloadedUpdate(() => false, Ct);
         await app.Api.App.CompleteUpdate(Ct);
         Assert.Equal(AppUpdateStage.ReadyToRestart, (await app.Api.App.GetState(Ct)).UpdaterStatus!.UpdateState!.Stage);
-        Assert.Equal(Package.Length, new FileInfo(Path.Combine(storage.Path, "updates", "installed", "update.pkg")).Length);
+        await TestStorage.WaitFor(() => Task.FromResult(File.Exists(Path.Combine(storage.Path, "updates", "download", "update.pkg.ran"))));
+    }
+
+    [Fact]
+    public async Task Package_that_cannot_be_started_fails_the_install()
+    {
+        using var server = new TestFileServer(Files("1.1.0", package: new byte[1000]));
+        await using var storage = new TestStorage();
+        var app = await storage.Start(updateInfoUrl: server.Url("publish.json"));
+
+        Assert.Equal(AppUpdateStage.Downloaded, (await WaitForDownload(app)).Stage);
+        var ex = await Assert.ThrowsAsync<InvalidOperationException>(() => app.Api.App.CompleteUpdate(Ct));
+        Assert.Equal("Could not start the installer of 1.1.0: Exec format error", ex.Message);
+        Assert.Equal(AppUpdateStage.Downloaded, (await app.Api.App.GetState(Ct)).UpdaterStatus!.UpdateState!.Stage);
     }
 
     [Theory]
