@@ -31,6 +31,8 @@ public static class AvaloniaDesktopHost
     private static Window? _mainWindow;
     private static string? _pendingAccessKey;
     private static bool _isQuickLaunchPending;
+    private static readonly SemaphoreSlim PendingTurn = new(1, 1);
+    private static Guid? _addedProfileId; // the profile of a key added since the last quick launch
     private static bool _isShuttingDown;
     private static bool _isKeptWhileConnected;
 
@@ -245,22 +247,33 @@ public static class AvaloniaDesktopHost
             _isQuickLaunchPending = false;
         }
 
+        // One at a time, in the order asked, and the key first: a quick launch asked with a key, or
+        // just after it, connects to its profile.
+        await PendingTurn.WaitAsync();
         try
         {
-            // the key first, so a quick launch asked with it connects to its profile
             if (accessKey != null)
             {
                 var profile = await api.VpnProfiles.ImportAccessKey(accessKey, Cancellation.Token);
+                _addedProfileId = profile.VpnProfileId;
                 VhLogger.Instance.LogInformation("Added the profile {Name}.", profile.Name);
             }
 
             if (isQuickLaunch)
-                await api.App.Connect(cancellationToken: Cancellation.Token);
+            {
+                var profileId = _addedProfileId;
+                _addedProfileId = null;
+                await api.App.Connect(profileId, Cancellation.Token);
+            }
         }
         catch (Exception ex) when (!Cancellation.IsCancellationRequested)
         {
             VhLogger.Instance.LogError(ex, "Could not do what the start asked.");
             ShowMainWindow();
+        }
+        finally
+        {
+            PendingTurn.Release();
         }
 
         if (_stateFollower != null)
