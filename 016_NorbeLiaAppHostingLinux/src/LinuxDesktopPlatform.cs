@@ -57,7 +57,7 @@ public class LinuxDesktopPlatform : IDesktopPlatform
     public Task StartUiAgain(bool startHidden, CancellationToken cancellationToken)
     {
         cancellationToken.ThrowIfCancellationRequested();
-        Process.Start(new ProcessStartInfo(Environment.ProcessPath!) { UseShellExecute = false })?.Dispose();
+        Process.Start(new ProcessStartInfo(Environment.ProcessPath!, startHidden ? ["--hidden"] : []) { UseShellExecute = false })?.Dispose();
         return Task.CompletedTask;
     }
 

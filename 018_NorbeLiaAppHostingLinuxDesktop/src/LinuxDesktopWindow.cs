@@ -2,7 +2,8 @@
  * The desktop window as the root command's own action: `norbelia [--hidden] [--access-key KEY]
  * [--quick-launch]`. It connects to the service over the control channel and runs the Avalonia
  * window on it, with the UI's asset store from ui/ beside the binary. With no service to connect
- * to, it shows the failure in a message window instead and exits 1.
+ * to, it shows the failure in a message window instead and exits 1. Where a window runs already,
+ * the start hands its request to that window and exits 0.
  */
 using System.CommandLine;
 using Microsoft.Extensions.Logging;
@@ -41,6 +42,16 @@ public static class LinuxDesktopWindow
         using var loggerFactory = LoggerFactory.Create(x => x.AddProvider(platform.CreateConsoleLoggerProvider()));
         VhLogger.Instance = loggerFactory.CreateLogger("NorbeLia");
 
+        // A window that runs already gets this start's request instead.
+        using var instance = LinuxDesktopInstance.TryTake(platform.Paths.UiDataPath);
+        if (instance == null)
+        {
+            LinuxDesktopInstance.HandOver(platform.Paths.UiDataPath,
+                new LinuxDesktopHandOver { AccessKey = accessKey, IsQuickLaunch = isQuickLaunch }, cancellationToken).GetAwaiter().GetResult();
+            VhLogger.Instance.LogInformation("{AppName}'s window runs already; this start was handed to it.", AppName);
+            return 0;
+        }
+
         var uiAssets = new FolderAssetProvider(Path.Combine(AppContext.BaseDirectory, "ui"));
         var ui = new AvaloniaDesktopUi<LinuxDesktopApp>();
 
@@ -64,6 +75,7 @@ public static class LinuxDesktopWindow
             return 1;
         }
 
+        instance.Serve(ui);
         try
         {
             ui.Run(new DesktopUiParams
