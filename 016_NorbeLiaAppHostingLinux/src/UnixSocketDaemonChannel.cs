@@ -30,7 +30,7 @@ public class UnixSocketDaemonChannel(string socketPath) : IDaemonChannel
             throw;
         }
 
-        return Task.FromResult<IDaemonChannelListener>(new Listener(socket, socketPath));
+        return Task.FromResult<IDaemonChannelListener>(new Listener(socket));
     }
 
     public async Task<Stream> Connect(CancellationToken cancellationToken)
@@ -48,17 +48,17 @@ public class UnixSocketDaemonChannel(string socketPath) : IDaemonChannel
         }
     }
 
-    private sealed class Listener(Socket socket, string socketPath) : IDaemonChannelListener
+    private sealed class Listener(Socket socket) : IDaemonChannelListener
     {
         public async Task<IDaemonChannelCaller> Accept(CancellationToken cancellationToken)
         {
             return new Caller(await socket.AcceptAsync(cancellationToken).Vhc());
         }
 
+        // Disposing the bound socket also removes its file.
         public ValueTask DisposeAsync()
         {
             socket.Dispose();
-            File.Delete(socketPath);
             return ValueTask.CompletedTask;
         }
     }

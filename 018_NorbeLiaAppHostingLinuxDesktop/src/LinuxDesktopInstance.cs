@@ -19,13 +19,11 @@ public sealed class LinuxDesktopInstance : IDisposable
 {
     private readonly InstanceLockFile _lockFile;
     private readonly Socket _listener;
-    private readonly string _socketPath;
 
-    private LinuxDesktopInstance(InstanceLockFile lockFile, Socket listener, string socketPath)
+    private LinuxDesktopInstance(InstanceLockFile lockFile, Socket listener)
     {
         _lockFile = lockFile;
         _listener = listener;
-        _socketPath = socketPath;
     }
 
     private static string SocketPath(string uiDataPath) => Path.Combine(uiDataPath, "window.sock");
@@ -59,7 +57,7 @@ public sealed class LinuxDesktopInstance : IDisposable
             throw;
         }
 
-        return new LinuxDesktopInstance(lockFile, listener, socketPath);
+        return new LinuxDesktopInstance(lockFile, listener);
     }
 
     public static async Task HandOver(string uiDataPath, LinuxDesktopHandOver handOver, CancellationToken cancellationToken)
@@ -104,10 +102,10 @@ public sealed class LinuxDesktopInstance : IDisposable
         }
     }
 
+    // Disposing the bound socket also removes its file.
     public void Dispose()
     {
         _listener.Dispose();
-        File.Delete(_socketPath);
         _lockFile.Dispose();
     }
 }
