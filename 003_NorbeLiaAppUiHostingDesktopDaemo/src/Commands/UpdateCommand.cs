@@ -3,9 +3,9 @@
  * the running version and runs a version check. It then reads the updater status to choose one of
  * three outcomes: report that the version is the latest, point to an installer page, or drive the
  * update. Download starts or joins the download and polls the service's state once a second until
- * the update installs, fails or is no longer offered, printing progress in tenths. CompleteUpdate
- * runs only after Download returns no error, and a package already Ready goes straight to the
- * install message.
+ * the package is Ready or installs, fails or is no longer offered, printing progress in tenths.
+ * CompleteUpdate runs only after Download returns no error, and an update already Installing goes
+ * straight to the install message.
  */
 using NorbeLia.Net.Toolkit.Extensions;
 
@@ -62,17 +62,17 @@ internal static class UpdateCommand
         // The version is captured from this first state so the messages name it even though
         // Download reads the state again.
         var version = update.Version;
-        // Only a stage other than Ready goes through Download and CompleteUpdate; for Ready, only
-        // the install message is printed.
-        if (update.Stage != AppLib.Api.Updaters.AppUpdateStage.Ready) {
+        // Only a stage other than Installing goes through Download and CompleteUpdate; for
+        // Installing, only the install message is printed.
+        if (update.Stage != AppLib.Api.Updaters.AppUpdateStage.Installing) {
             var error = await Download(api, update, cancellationToken).Vhc();
             if (error is not null) {
                 await Console.Error.WriteLineAsync($"Updating to {version} failed: {error}".AsMemory(), cancellationToken).Vhc();
                 return 1;
             }
 
-            // This is reached whenever Download returned null, including when the stage was
-            // already Installing.
+            // This is reached whenever Download returned null, including when the package was
+            // already Ready.
             await api.App.CompleteUpdate(cancellationToken).Vhc();
         }
 
@@ -86,8 +86,8 @@ internal static class UpdateCommand
     /// <summary>Downloads the offered package, printing progress; the error message on failure.</summary>
     private static async Task<string?> Download(AppLib.Api.NorbeLiaApi api, AppLib.Api.Updaters.AppUpdateState update, CancellationToken cancellationToken)
     {
-        // Already installing: nothing left to download.
-        if (update.Stage == AppLib.Api.Updaters.AppUpdateStage.Installing)
+        // Already downloaded: nothing left to download.
+        if (update.Stage == AppLib.Api.Updaters.AppUpdateStage.Ready)
             return null;
 
         // A download in progress is joined rather than restarted; every other stage, Error
@@ -105,6 +105,7 @@ internal static class UpdateCommand
             switch (download?.Stage) {
                 case null:
                     return "the newer version is no longer offered.";
+                case AppLib.Api.Updaters.AppUpdateStage.Ready:
                 case AppLib.Api.Updaters.AppUpdateStage.Installing:
                     return null;
                 case AppLib.Api.Updaters.AppUpdateStage.Error:
