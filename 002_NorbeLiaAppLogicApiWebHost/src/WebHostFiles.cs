@@ -4,7 +4,7 @@
  * in WebRoot or its .gz copy, and otherwise to index.html again. The filled index.html and each
  * sign-in page variant are built once and cached in this instance, and both take their colours
  * from ReadThemeColors. PrepareIndexHtml can fill the index cache before the first request, and it
- * records once whether the page is absent.
+ * records once whether the page is absent; an absent page is then a 404.
  */
 using System.Collections.Concurrent;
 using System.Globalization;
@@ -181,6 +181,14 @@ internal class WebHostFiles(WebHostCreateParams createParams)
 
     private async Task SendIndexHtml(HttpContextBase context)
     {
+        // A page found missing at the start is an empty 404, not read again.
+        if (_isIndexHtmlMissing)
+        {
+            context.Response.StatusCode = 404;
+            await context.Response.Send(context.Token);
+            return;
+        }
+
         context.Response.ContentType = "text/html; charset=utf-8";
         // Filled on first use and reused after that; concurrent first requests may each read the
         // file.
