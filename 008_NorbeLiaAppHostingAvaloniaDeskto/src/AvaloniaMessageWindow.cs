@@ -36,7 +36,8 @@ internal sealed class AvaloniaMessageWindow : Window
         CanMaximize = false;
         WindowStartupLocation = WindowStartupLocation.CenterScreen;
         FlowDirection = isRightToLeft ? FlowDirection.RightToLeft : FlowDirection.LeftToRight;
-        Background = ThemeBackground();
+        if (ThemeBackground() is { } background)
+            Background = background;
 
         Content = new StackPanel
         {
