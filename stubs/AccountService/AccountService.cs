@@ -1,6 +1,6 @@
 /*
  * Stand-in for the account (sign-in) service, which cannot be had here. Compiled into the app
- * (012_NorbeLiaAppLogicApp), which signs in through it. It checks an accounts file, a JSON array of
+ * (NorbeLia.AppLogic.App), which signs in through it. It checks an accounts file, a JSON array of
  *   { "Email": "a@example.com", "UserId": "u1", "PasswordHash": "<SHA-256 of the password, hex>",
  *     "TotpSecret": "<base32 secret, or null for no two-factor>", "BackupCodes": ["12345678"] }
  * (make a hash with `printf %s PASSWORD | sha256sum`, a code with `oathtool --totp -b SECRET`).

@@ -1,6 +1,6 @@
 /*
  * Stand-in for the VPN server and its tunnel, which cannot be had here. Compiled into the app
- * (012_NorbeLiaAppLogicApp), which connects through it. Connect reports Connecting, then Connected
+ * (NorbeLia.AppLogic.App), which connects through it. Connect reports Connecting, then Connected
  * after a short delay; Dispose ends the tunnel with Disconnected. No traffic goes anywhere.
  */
 using NorbeLia.Net.Toolkit;

@@ -35,7 +35,7 @@ internal sealed class TestWebApp : IAsyncDisposable
         var folder = AppContext.BaseDirectory;
         while (!File.Exists(Path.Combine(folder, "NorbeLia.slnx")))
             folder = Path.GetDirectoryName(folder)!;
-        return Path.Combine(folder, "016_NorbeLiaAppHostingLinux", name);
+        return Path.Combine(folder, "NorbeLia.AppHosting.Linux", name);
     }
 
     public static async Task<TestWebApp> Create(IAssetProvider? uiAssets = null, bool isRemoteAccessKept = false)
