@@ -16,7 +16,6 @@ using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text;
 using Microsoft.Extensions.Logging;
-using NorbeLia.Core.Client.Devices.WindowsTun.WinNative;
 using NorbeLia.Core.Client.VpnServices.Abstractions;
 using NorbeLia.Net.Toolkit.Logging;
 using NorbeLia.Net.Toolkit.Net;
@@ -50,11 +49,10 @@ public sealed class WindowsVpnKillSwitch(string owner, string? serviceName) : IV
     private const byte ProtocolIcmpV6 = 58;
     private const ushort DnsPort = 53;
 
-    //----
     // The rules by weight: the service's own account, the tunnel, loopback, DHCP and NDP,
     // DNS only to the given servers, the pass ranges; everything else is blocked.
-    private readonly string _serviceUserSddl = serviceName == null
-        ? null! // No service account: the service filters are left out.
+    private readonly string? _serviceUserSddl = serviceName == null
+        ? null // No service account: the service filters are left out.
         : $"O:SYD:(A;;CCRC;;;{GetServiceSid(serviceName)})";
 
     /// <summary>
@@ -80,7 +78,7 @@ public sealed class WindowsVpnKillSwitch(string owner, string? serviceName) : IV
         var engine = OpenEngine();
         // The engine handle is closed in finally, even when reading the provider throws.
         try { return Task.FromResult(GetOwner(engine) == owner); }
-        finally { WfpNative.FwpmEngineClose0(engine); }
+        finally { FwpmEngineClose0(engine); }
     }
 
     public Task Block(VpnKillSwitchRules rules, CancellationToken cancellationToken)
@@ -112,7 +110,7 @@ public sealed class WindowsVpnKillSwitch(string owner, string? serviceName) : IV
             VhLogger.Instance.LogInformation("The kill switch's block is up. Filters: {Filters}, Tunnel: {Tunnel}, PassIpRanges: {PassIpRanges}",
                 filters.Count, tunnelLuid != null, rules.PassIpRanges.Count);
         }
-        finally { WfpNative.FwpmEngineClose0(engine); }
+        finally { FwpmEngineClose0(engine); }
 
         return Task.CompletedTask;
     }
@@ -137,7 +135,7 @@ public sealed class WindowsVpnKillSwitch(string owner, string? serviceName) : IV
             VhLogger.Instance.LogInformation("The kill switch's block is lifted. Its app: {Owner}",
                 who == owner ? "this" : "another");
         }
-        finally { WfpNative.FwpmEngineClose0(engine); }
+        finally { FwpmEngineClose0(engine); }
 
         return Task.CompletedTask;
     }
@@ -202,7 +200,6 @@ public sealed class WindowsVpnKillSwitch(string owner, string? serviceName) : IV
         finally { FwpmFreeMemory0(ref provider); }
     }
 
-    // ----
     // A missing filter, sublayer, or provider means we're already as clear as we can be this turn.
     private static void Delete(nint engine)
     {
@@ -317,26 +314,26 @@ public sealed class WindowsVpnKillSwitch(string owner, string? serviceName) : IV
                 var direction = isOut ? "out" : "in";
 
                 if (serviceUserSd != nint.Zero)
-                    filters.Add(new FilterSpec("the service, " + direction + " " + family, layerKey, Weight: 15, IsPermit: true,
+                    filters.Add(new FilterSpec("the service, " + direction + " " + family, layerKey, Weight: WeightService, IsPermit: true,
                         Conditions: [
                             // The security descriptor grants the service's account; a match is an access check against it.
                             NativeMemory.SecurityDescriptorCondition(ConditionAleUserId, serviceUserSd)
                         ]));
 
                 if (tunnelLuid != null)
-                    filters.Add(new FilterSpec("the tunnel, " + direction + " " + family, layerKey, Weight: 14, IsPermit: true,
+                    filters.Add(new FilterSpec("the tunnel, " + direction + " " + family, layerKey, Weight: WeightTunnel, IsPermit: true,
                         Conditions: [
                             native.UInt64Condition(ConditionIpLocalInterface, tunnelLuid.Value)
                         ]));
 
-                filters.Add(new FilterSpec("loopback, " + direction + " " + family, layerKey, Weight: 13, IsPermit: true,
+                filters.Add(new FilterSpec("loopback, " + direction + " " + family, layerKey, Weight: WeightLoopback, IsPermit: true,
                     Conditions: [FlagsCondition(1u)])); // FWP_CONDITION_FLAG_IS_LOOPBACK
 
                 // Inbound, the same local and remote fields admit a server's reply sent from port
                 // 67 to the client's 68 (547 to 546 for IPv6).
-                filters.Add(new FilterSpec("DHCP, " + direction + " " + family, layerKey, Weight: 12, IsPermit: true,
+                filters.Add(new FilterSpec("DHCP, " + direction + " " + family, layerKey, Weight: WeightDhcpNdp, IsPermit: true,
                     Conditions: [
-                        UInt8Condition(ConditionIpProtocol, 17), // UDP
+                        UInt8Condition(ConditionIpProtocol, ProtocolUdp),
                         UInt16Condition(ConditionIpLocalPort, dhcpClientPort), // The client's port
                         UInt16Condition(ConditionIpRemotePort, dhcpServerPort) // The server's port
                     ]));
@@ -345,9 +342,9 @@ public sealed class WindowsVpnKillSwitch(string owner, string? serviceName) : IV
                 // same-field conditions are ORed. Neighbour solicitation (type 135) passes; echo
                 // request (128) doesn't match and falls to the block.
                 if (isIpV6)
-                    filters.Add(new FilterSpec("NDP, " + direction + " " + family, layerKey, Weight: 12, IsPermit: true,
+                    filters.Add(new FilterSpec("NDP, " + direction + " " + family, layerKey, Weight: WeightDhcpNdp, IsPermit: true,
                         Conditions: [
-                            UInt8Condition(ConditionIpProtocol, 58),
+                            UInt8Condition(ConditionIpProtocol, ProtocolIcmpV6),
                             UInt16Condition(ConditionIpLocalPort, 133), // RouterSolicitation
                             UInt16Condition(ConditionIpLocalPort, 134), // RouterAdvertisement
                             UInt16Condition(ConditionIpLocalPort, 135), // NeighborSolicitation
@@ -362,28 +359,28 @@ public sealed class WindowsVpnKillSwitch(string owner, string? serviceName) : IV
                 {
                     // Outbound DNS goes only to the given servers.
                     if (dnsServers.Length > 0)
-                        filters.Add(new FilterSpec("DNS servers, " + direction + " " + family, layerKey, Weight: 11, IsPermit: true,
+                        filters.Add(new FilterSpec("DNS servers, " + direction + " " + family, layerKey, Weight: WeightDnsServers, IsPermit: true,
                             Conditions:
                             [
-                                UInt16Condition(ConditionIpRemotePort, 53),
+                                UInt16Condition(ConditionIpRemotePort, DnsPort),
                                 ..dnsServers.Select(x => native.RangeCondition(ConditionIpRemoteAddress, new IpRange(x)))
                             ]));
 
                     // At weight 10, below the tunnel (14) and above the pass ranges (9), DNS
                     // inside the tunnel is allowed, while port-53 traffic to a pass range not
                     // among the servers is still blocked.
-                    filters.Add(new FilterSpec("no DNS, " + direction + " " + family, layerKey, Weight: 10, IsPermit: false,
-                        Conditions: [UInt16Condition(ConditionIpRemotePort, 53)]));
+                    filters.Add(new FilterSpec("no DNS, " + direction + " " + family, layerKey, Weight: WeightBlockDns, IsPermit: false,
+                        Conditions: [UInt16Condition(ConditionIpRemotePort, DnsPort)]));
                 }
 
                 // Ranges that bypass the tunnel.
                 if (passIpRanges.Length > 0)
-                    filters.Add(new FilterSpec("the split, " + direction + " " + family, layerKey, Weight: 9, IsPermit: true,
+                    filters.Add(new FilterSpec("the split, " + direction + " " + family, layerKey, Weight: WeightPassIpRanges, IsPermit: true,
                         Conditions: [..passIpRanges.Select(x => native.RangeCondition(ConditionIpRemoteAddress, x))]));
 
                 // A catch-all at weight 0 with no conditions blocks whatever no higher filter in
                 // this direction and family permitted.
-                filters.Add(new FilterSpec("the rest, " + direction + " " + family, layerKey, Weight: 0, IsPermit: false,
+                filters.Add(new FilterSpec("the rest, " + direction + " " + family, layerKey, Weight: WeightBlockAll, IsPermit: false,
                     Conditions: []));
             }
 
@@ -397,12 +394,12 @@ public sealed class WindowsVpnKillSwitch(string owner, string? serviceName) : IV
             {
                 // "Into" matches the tunnel as the forwarding interface and "from" matches it as
                 // the local interface, so routed traffic passes when the tunnel is on either side.
-                filters.Add(new FilterSpec("into the tunnel, " + forwardFamily, forwardLayer, Weight: 14, IsPermit: true,
+                filters.Add(new FilterSpec("into the tunnel, " + forwardFamily, forwardLayer, Weight: WeightTunnel, IsPermit: true,
                     Conditions: [
                         native.UInt64Condition(ConditionIpForwardInterface, tunnelLuid.Value)
                     ]));
 
-                filters.Add(new FilterSpec("from the tunnel, " + forwardFamily, forwardLayer, Weight: 14, IsPermit: true,
+                filters.Add(new FilterSpec("from the tunnel, " + forwardFamily, forwardLayer, Weight: WeightTunnel, IsPermit: true,
                     Conditions: [
                         native.UInt64Condition(ConditionIpLocalInterface, tunnelLuid.Value)
                     ]));
@@ -411,10 +408,10 @@ public sealed class WindowsVpnKillSwitch(string owner, string? serviceName) : IV
             // At the forward layer, the destination-address field takes the place of the remote
             // address used at the ALE layers.
             if (passIpRanges.Length > 0)
-                filters.Add(new FilterSpec("the split, " + forwardFamily, forwardLayer, Weight: 9, IsPermit: true,
+                filters.Add(new FilterSpec("the split, " + forwardFamily, forwardLayer, Weight: WeightPassIpRanges, IsPermit: true,
                     Conditions: [..passIpRanges.Select(x => native.RangeCondition(ConditionIpDestinationAddress, x))]));
 
-            filters.Add(new FilterSpec("the rest, " + forwardFamily, forwardLayer, Weight: 0, IsPermit: false,
+            filters.Add(new FilterSpec("the rest, " + forwardFamily, forwardLayer, Weight: WeightBlockAll, IsPermit: false,
                 Conditions: []));
         }
 
