@@ -17,7 +17,7 @@ internal static class AlwaysOnCommand
             { Description = "Turn it on or off. None says which it is.", Arity = ArgumentArity.ZeroOrOne };
         // Restricts the optional value to on or off, and omitting it leaves the settings
         // unchanged.
-        ArgumentValidation.AcceptOnlyFromAmong(valueArgument, "on", "off");
+        valueArgument.AcceptOnlyFromAmong("on", "off");
 
         var command = new Command("always-on", "Connect when the service starts, before anyone signs in, and again after a failure.");
         command.Add(valueArgument);

@@ -83,11 +83,11 @@ internal static class RemoteAccessCommand
 
             // The flag holds whether the service was running; it chooses between "set one now" and
             // "set one when the service starts".
-            var headless = await ClearPassword(platform, storagePath, cancellationToken);
+            var wasRunning = await ClearPassword(platform, storagePath, cancellationToken);
             // Printed with CancellationToken.None so that, once the password is cleared, a late
             // cancellation cannot suppress the message that reports it.
             await CliPrinter.Line(
-                $"The remote access password was cleared. Until a new one is set, anyone on this network can open the {(headless
+                $"The remote access password was cleared. Until a new one is set, anyone on this network can open the {(wasRunning
                     ? "app's page: open it now and set one."
                     : "app's page once the service starts: set one then.")}", CancellationToken.None);
             return 0;

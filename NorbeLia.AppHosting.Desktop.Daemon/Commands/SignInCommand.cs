@@ -32,11 +32,7 @@ internal static class SignInCommand
         command.Add(emailArgument);
         command.SetAction((parseResult, cancellationToken) =>
             DaemonSession.Run(platform, async (api, token) =>
-            {
-                var email = parseResult.GetValue(emailArgument);
-                var commandName = platform.Paths.CommandName;
-                return await Run(api, commandName, email, token);
-            }, cancellationToken));
+                await Run(api, platform.Paths.CommandName, parseResult.GetValue(emailArgument), token), cancellationToken));
         return command;
     }
 

@@ -111,22 +111,22 @@ internal static class UpdateCommand
             var state = await api.App.GetState(cancellationToken).Vhc();
             // The state is read fresh on each poll, and a null update state here means the offer
             // was withdrawn.
-            var update2 = state.UpdaterStatus?.UpdateState;
-            switch (update2?.Stage)
+            var download = state.UpdaterStatus?.UpdateState;
+            switch (download?.Stage)
             {
                 case AppUpdateStage.Downloaded:
                     return null;
                 case AppUpdateStage.Failed:
-                    return update2.ErrorMessage;
+                    return download.ErrorMessage;
                 case AppUpdateStage.Downloading:
                     // Tenths use integer division: 350 of 1000 bytes gives 3500 / 1000 = 3,
                     // printed as 30%. An unknown or zero total gives 0, so only "0%" appears until
                     // the stage changes.
-                    var tenth = update2.TotalBytes is > 0 ? update2.DownloadedBytes * 10 / update2.TotalBytes.Value : 0;
+                    var tenth = download.TotalBytes is > 0 ? download.DownloadedBytes * 10 / download.TotalBytes.Value : 0;
                     if (tenth > printedTenth)
                     {
                         printedTenth = tenth;
-                        await CliPrinter.Line($"Downloading {update2.Version}: {tenth * 10}%", cancellationToken).Vhc();
+                        await CliPrinter.Line($"Downloading {download.Version}: {tenth * 10}%", cancellationToken).Vhc();
                     }
 
                     break;
