@@ -1,5 +1,5 @@
 /*
- * The Linux parts no job calls yet, in their plainest form: the loopback peer check and the
+ * The Linux parts nothing calls yet, in their plainest form: the loopback peer check and the
  * desktop session, which hold nothing, and the service's setup as a systemd unit that runs
  * `norbelia host`.
  */

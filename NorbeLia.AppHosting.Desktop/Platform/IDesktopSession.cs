@@ -1,5 +1,5 @@
 /*
- * The user's desktop session as the platform sees it. No job calls it yet, so it has no members.
+ * The user's desktop session as the platform sees it. Nothing calls it yet, so it has no members.
  */
 namespace NorbeLia.AppHosting.Desktop.Platform;
 

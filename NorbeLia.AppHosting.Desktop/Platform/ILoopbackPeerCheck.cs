@@ -1,5 +1,5 @@
 /*
- * The platform's check of a loopback peer. No job calls it yet, so it has no members.
+ * The platform's check of a loopback peer. Nothing calls it yet, so it has no members.
  */
 namespace NorbeLia.AppHosting.Desktop.Platform;
 
