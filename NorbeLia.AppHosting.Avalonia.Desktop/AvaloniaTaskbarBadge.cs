@@ -99,17 +99,16 @@ internal sealed class AvaloniaTaskbarBadge : IDisposable
             : _strings.ConnectionStateText(state.ConnectionState);
 
         // only a change of the badge or its text repaints it
-        var current = (badge, text);
-        if (_shown is { } shown && shown.Badge == current.badge && shown.Text == current.text)
+        if (_shown is { } shown && shown.Badge == badge && shown.Text == text)
             return;
 
         // Recorded before showing, so a state that failed to paint is not retried until the badge
         // or the text changes.
-        _shown = current;
+        _shown = (badge, text);
 
         try
         {
-            Show(current.badge, current.text);
+            Show(badge, text);
         }
         catch (Exception ex)
         {

@@ -114,11 +114,11 @@ internal class WebHostAccess(
     public Uri BuildUrl(IPAddress address, int port)
     {
         var endPoint = new IPEndPoint(address, port);
-        var fragment = IsRemote
+        var queryAndFragment = IsRemote
             ? IsPairingRequired ? $"?{PairQueryName}={_token}" : ""
             : $"?nocache={_nocache}{LocalApiToken.Fragment(_token ?? throw new InvalidOperationException("The local listener has no token."))}";
 
-        return new Uri($"http://{endPoint}/{fragment}");
+        return new Uri($"http://{endPoint}/{queryAndFragment}");
     }
 
     private static string CreatePairToken()

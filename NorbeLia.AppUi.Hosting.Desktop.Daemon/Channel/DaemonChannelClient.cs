@@ -70,7 +70,7 @@ internal static class DaemonChannelLines
     {
         // E.g. a hello becomes {"Version":...} plus "\n", encoded into one buffer so a single
         // write sends the whole line.
-        var data = System.Text.Encoding.UTF8.GetBytes(JsonSerializer.Serialize(line, Options) + "\n");
+        var data = Encoding.UTF8.GetBytes(JsonSerializer.Serialize(line, Options) + "\n");
         await stream.WriteAsync(data, cancellationToken).Vhc();
         // The flush pushes the line out of any stream buffering before the caller waits for an
         // answer.

@@ -71,8 +71,7 @@ public sealed class ThemeColorsTests : IDisposable
         var colors = await ThemeColors.LoadAsync(Store("dark", Manifest(text)), "dark",
             TestContext.Current.CancellationToken);
 
-        var c = colors.WindowBackgroundColor;
-        Assert.Equal(expected, c is { } v ? $"{v.R:X2}{v.G:X2}{v.B:X2}{v.A:X2}" : null);
+        Assert.Equal(expected, colors.WindowBackgroundColor is { } v ? $"{v.R:X2}{v.G:X2}{v.B:X2}{v.A:X2}" : null);
         Assert.NotNull(colors.NavigationBarColor);
     }
 }

@@ -4,7 +4,6 @@
  */
 using System.Net;
 using System.Net.Sockets;
-using NorbeLia.AppLogic.App;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 

@@ -146,12 +146,12 @@ public class RemoteAccessTests : IAsyncLifetime
     public async Task SignInPage_CachedPerCulture_InItsLanguageAndDirection()
     {
         var access = CreateAccess(await CreatePassword());
-        var settings = await _web.App.Api.App.GetInfo(CancellationToken.None);
+        var info = await _web.App.Api.App.GetInfo(CancellationToken.None);
 
         async Task<string> PageIn(string culture)
         {
-            settings.UserSettings.CultureCode = culture;
-            await _web.App.Api.App.SetUserSettings(settings.UserSettings, CancellationToken.None);
+            info.UserSettings.CultureCode = culture;
+            await _web.App.Api.App.SetUserSettings(info.UserSettings, CancellationToken.None);
             return (await Send(access, new RequestContext(HttpMethod.GET, "/"), isHandled: true)).Body;
         }
 
